@@ -70,6 +70,27 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task RemoveForeignCasRemovesAnOlderGenerationAndKeepsTheExpectedCa()
+    {
+        var vm = _harness.ViewModel;
+        var (rootPfx, issuingPfx) = CaGenerator.Generate();
+        using var older = DevCertificateAuthority.Load(rootPfx, issuingPfx);
+        using var olderRoot = older.RootPublic();
+        TestCertificates.Add(RootStore, olderRoot);
+        await vm.InstallCaCommand.ExecuteAsync(CaKind.Root);
+
+        Assert.True(vm.RootCa.HasForeign);
+        Assert.Contains(olderRoot.Thumbprint, vm.RootCa.ForeignText);
+
+        await vm.RemoveForeignCasCommand.ExecuteAsync(null);
+
+        await _harness.WaitForLogAsync("1 other DEV CA certificate(s) removed.");
+        Assert.False(vm.RootCa.HasForeign);
+        Assert.True(vm.RootCa.IsInstalled);
+        Assert.Equal([_harness.Authority.Root.Thumbprint], TestCertificates.Thumbprints(RootStore));
+    }
+
+    [Fact]
     public void ExportRootCerWritesTheRootAndACancelledPickerWritesNothing()
     {
         var vm = _harness.ViewModel;

@@ -163,5 +163,5 @@ internal sealed class CaStoreService
     /// Must match the CN in CertificateNames subjects, otherwise no duplicates are ever reported.
     /// </summary>
     private static string CommonName(CaKind kind) =>
-        kind == CaKind.Root ? "NormeRex DEV Root CA" : "NormeRex DEV Issuing CA";
+        kind == CaKind.Root ? CertificateNames.RootCommonName : CertificateNames.IssuingCommonName;
 }
