@@ -26,11 +26,7 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal($@"1 DEV certificate(s) in CurrentUser\{UserStore} (0 valid)", vm.CertificateSummary);
 
         // Toggling the filter reloads the list on its own.
-        vm.ShowAllCertificates = true;
-        while (vm.IsBusy)
-        {
-            await Task.Delay(10);
-        }
+        await _harness.ShowAllCertificatesAsync();
 
         Assert.Equal(["Zed Dev", "Alien"], vm.Certificates.Select(row => row.CommonName));
         Assert.Equal($@"2 certificate(s) in CurrentUser\{UserStore}, 1 created by this tool (0 valid)", vm.CertificateSummary);
@@ -141,11 +137,7 @@ public sealed class MainViewModelTests : IDisposable
         _harness.AddUserCertificate("Dev One");
         _harness.AddUserCertificate("Dev Two");
         var foreign = _harness.AddUserCertificate("Alien", organization: "Other Org");
-        vm.ShowAllCertificates = true;
-        while (vm.IsBusy)
-        {
-            await Task.Delay(10);
-        }
+        await _harness.ShowAllCertificatesAsync();
         _harness.Dialogs.Answer = true;
 
         await vm.DeleteAllDevCommand.ExecuteAsync(null);

@@ -138,6 +138,16 @@ internal sealed class MainViewModelHarness : IDisposable
         return certificate.Thumbprint;
     }
 
+    /// <summary>Turns the filter on and waits for the reload that it starts on its own.</summary>
+    public async Task ShowAllCertificatesAsync()
+    {
+        ViewModel.ShowAllCertificates = true;
+        while (ViewModel.IsBusy)
+        {
+            await Task.Delay(10);
+        }
+    }
+
     /// <summary>Log lines are posted through Progress, so they are waited for.</summary>
     public async Task WaitForLogAsync(string text)
     {
