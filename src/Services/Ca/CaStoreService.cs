@@ -127,9 +127,17 @@ internal sealed class CaStoreService
 
         foreach (var thumbprint in thumbprints)
         {
+            var all = store.Certificates;
             // validOnly false also finds expired or untrusted copies, which are exactly the strays
             // being removed.
-            var matches = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, validOnly: false);
+            var matches = all.Find(X509FindType.FindByThumbprint, thumbprint, validOnly: false);
+            // Certificates copies the whole store on each read and Find returns copies of its own,
+            // so the full copy is released at once.
+            foreach (var cert in all)
+            {
+                cert.Dispose();
+            }
+
             foreach (var cert in matches)
             {
                 using (cert)

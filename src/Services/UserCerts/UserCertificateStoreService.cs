@@ -67,7 +67,14 @@ internal sealed class UserCertificateStoreService(StoreLocation location, string
         // OpenExistingOnly makes a missing store throw instead of being created just to delete
         // from it.
         store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
-        var found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+        var all = store.Certificates;
+        var found = all.Find(X509FindType.FindByThumbprint, thumbprint, false);
+        // Certificates copies the whole store on each read and Find returns copies of its own, so
+        // the full copy is released at once.
+        foreach (var certificate in all)
+        {
+            certificate.Dispose();
+        }
         if (found.Count == 0)
         {
             return false;
