@@ -23,7 +23,7 @@ internal static class SidExtension
         using (der.PushSequence())                               // SEQUENCE
         using (der.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: true))) // [0] constructed
         {
-            der.WriteObjectIdentifier("1.3.6.1.4.1.311.25.2.1");
+            der.WriteObjectIdentifier(CertificateNames.NtdsObjectSidOid);
             // A second [0] wraps the octet string inside the first; TryRead reads the same two
             // levels, so changing one tag breaks reading certificates made by the other.
             using (der.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: true))) // then [0] again
@@ -31,13 +31,13 @@ internal static class SidExtension
         }
 
         // The SID extension object id is 1.3.6.1.4.1.311.25.2 (the NTDS SID extension).
-        return new X509Extension("1.3.6.1.4.1.311.25.2", der.Encode(), critical: false);
+        return new X509Extension(CertificateNames.NtdsCaSecurityExtensionOid, der.Encode(), critical: false);
     }
 
     /// <summary>Reads the SID back out of a certificate's SID extension, or null if there is none.</summary>
     public static string? TryRead(X509Certificate2 certificate)
     {
-        var ext = certificate.Extensions["1.3.6.1.4.1.311.25.2"];
+        var ext = certificate.Extensions[CertificateNames.NtdsCaSecurityExtensionOid];
         return ext is null ? null : TryRead(ext.RawData);
     }
 
@@ -54,7 +54,7 @@ internal static class SidExtension
 
             // A different inner OID means another SAN-style entry, so it yields null rather than a
             // wrong SID.
-            if (root.ReadObjectIdentifier() != "1.3.6.1.4.1.311.25.2.1")
+            if (root.ReadObjectIdentifier() != CertificateNames.NtdsObjectSidOid)
                 return null;
 
             var inner = root.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: true));

@@ -127,9 +127,9 @@ internal sealed record CertificateInfo
             ? "(any)"
             : string.Join(", ", eku.EnhancedKeyUsages.Cast<Oid>().Select(oid => oid.Value switch
               {
-                  "1.3.6.1.4.1.311.10.3.12" => "Document Signing",
-                  "1.3.6.1.5.5.7.3.4" => "Secure Email",
-                  "1.3.6.1.5.5.7.3.2" => "Client Auth",
+                  CertificateNames.DocumentSigningOid => "Document Signing",
+                  CertificateNames.SecureEmailOid => "Secure Email",
+                  CertificateNames.ClientAuthenticationOid => "Client Auth",
                   _ => oid.FriendlyName ?? oid.Value,
               }));
     }
@@ -176,8 +176,8 @@ internal sealed record CertificateInfo
                         // The match is exact and case-sensitive, and only single-valued OU and O
                         // attributes count. A subject with an extra OU still matches as long as
                         // one OU carries the tool's value.
-                        case "2.5.4.11": seenUser |= rdn.GetSingleElementValue() == "PeldetecBuilder DEV User"; break;
-                        case "2.5.4.10": seenOrg |= rdn.GetSingleElementValue() == "PriviZa"; break;
+                        case "2.5.4.11": seenUser |= rdn.GetSingleElementValue() == CertificateNames.UserOrganizationalUnit; break;
+                        case "2.5.4.10": seenOrg |= rdn.GetSingleElementValue() == CertificateNames.Organization; break;
                     }
             }
 
