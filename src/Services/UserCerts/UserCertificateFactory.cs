@@ -11,13 +11,13 @@ namespace DevCertManager.Services.UserCerts;
 internal sealed class UserCertificateFactory
 {
     private readonly DevCertificateAuthority _authority;
-    private readonly CurrentUserInfo user;
+    private readonly CurrentUserInfo _user;
     public const string KeyNamePrefix = "DevCertManager-";
 
     public UserCertificateFactory(DevCertificateAuthority authority, CurrentUserInfo user)
     {
         _authority = authority;
-        this.user = user;
+        _user = user;
     }
 
     /// <summary>
@@ -178,15 +178,15 @@ internal sealed class UserCertificateFactory
         request.CertificateExtensions.Add(
             new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
         // A missing or blank UPN silently drops the SAN even when requested.
-        if (options.IncludeUpn && !string.IsNullOrWhiteSpace(user.UserPrincipalName))
+        if (options.IncludeUpn && !string.IsNullOrWhiteSpace(_user.UserPrincipalName))
         {
             var san = new SubjectAlternativeNameBuilder();
-            san.AddUserPrincipalName(user.UserPrincipalName);
+            san.AddUserPrincipalName(_user.UserPrincipalName);
             request.CertificateExtensions.Add(san.Build(false));
         }
-        if (options.IncludeSid && user.Sid is not null)
+        if (options.IncludeSid && _user.Sid is not null)
         {
-            request.CertificateExtensions.Add(SidExtension.Create(user.Sid));
+            request.CertificateExtensions.Add(SidExtension.Create(_user.Sid));
         }
         return request;
     }
