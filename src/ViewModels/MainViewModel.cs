@@ -247,7 +247,7 @@ internal sealed partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     private void ExportSelectedCer() =>
-        ExportSelected("cer", (certificate, path) => CertificateExporter.ExportCer(certificate, path), _ => true);
+        ExportSelected("cer", CertificateExporter.ExportCer, _ => true);
 
     [RelayCommand]
     private void ExportSelectedPfx()
@@ -285,8 +285,8 @@ internal sealed partial class MainViewModel : ObservableObject
         {
             // Progress objects are created on the UI thread, so Report calls from the worker run
             // their handlers back there.
-            var progress = new Progress<int>(done => StatusText = $"Creating certificates {done}/{items.Count}...");
-            var errors = new Progress<string>(_log.Error);
+            IProgress<int> progress = new Progress<int>(done => StatusText = $"Creating certificates {done}/{items.Count}...");
+            IProgress<string> errors = new Progress<string>(_log.Error);
 
             // RSA key generation is CPU-heavy; keep the UI responsive.
             var created = await Task.Run(() =>
@@ -306,10 +306,10 @@ internal sealed partial class MainViewModel : ObservableObject
                     }
                     catch (Exception exception)
                     {
-                        ((IProgress<string>)errors).Report($"{UserCertificateFactory.CommonName(options, index)}: {exception.Message}");
+                        errors.Report($"{UserCertificateFactory.CommonName(options, index)}: {exception.Message}");
                     }
 
-                    ((IProgress<int>)progress).Report(done);
+                    progress.Report(done);
                 }
 
                 return done;
@@ -337,7 +337,7 @@ internal sealed partial class MainViewModel : ObservableObject
 
         await RunBusyAsync("Deleting certificates", async () =>
         {
-            var errors = new Progress<string>(_log.Error);
+            IProgress<string> errors = new Progress<string>(_log.Error);
 
             var deleted = await Task.Run(() =>
             {
@@ -356,7 +356,7 @@ internal sealed partial class MainViewModel : ObservableObject
                     }
                     catch (Exception exception)
                     {
-                        ((IProgress<string>)errors).Report($"{row.CommonName}: {exception.Message}");
+                        errors.Report($"{row.CommonName}: {exception.Message}");
                     }
                 }
 
@@ -437,7 +437,7 @@ internal sealed partial class MainViewModel : ObservableObject
         // Copied before the background work starts so that the whole list is built with one filter
         // value, even if the user toggles it mid-load.
         var includeAll = ShowAllCertificates;
-        var errors = new Progress<string>(_log.Error);
+        IProgress<string> errors = new Progress<string>(_log.Error);
 
         // Certificates are read and converted off the UI thread. The observable collection is
         // filled only after the await, back on the UI context.
@@ -456,7 +456,7 @@ internal sealed partial class MainViewModel : ObservableObject
                         }
                         catch (Exception exception)
                         {
-                            ((IProgress<string>)errors).Report($"Skipped certificate {certificate.Thumbprint}: {exception.Message}");
+                            errors.Report($"Skipped certificate {certificate.Thumbprint}: {exception.Message}");
                             // A certificate that cannot be read is reported and left out, so one
                             // bad entry does not hide the rest of the store.
                             return null;
